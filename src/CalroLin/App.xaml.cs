@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace CalroLin
+{
+   public partial class App : Application
+   {
+      public App()
+      {
+      }
+   }
+}
