@@ -241,6 +241,7 @@ namespace CalroLin
                 byte[] mask = new byte[4];
                 if (masked) await ReadExact(stream, mask, 0, 4);
 
+                if (payloadLength > 10000000) throw new Exception("Frame too large: " + payloadLength + " bytes");
                 byte[] payload = new byte[payloadLength];
                 int bytesRead = 0;
                 while (bytesRead < payloadLength)
