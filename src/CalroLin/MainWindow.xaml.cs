@@ -463,7 +463,7 @@ namespace CalroLin
                 AddLog($"Printing args {bounds.Width}, {bounds.Height}, {e.PageBounds.Width}, {e.PageBounds.Height}, {img.Width}, {img.Height}");
                 float ratio = Math.Min((float)bounds.Width / img.Width, (float)bounds.Height / img.Height);
                 int width = (int)(img.Width * ratio); int height = (int)(img.Height * ratio);
-                int x = (0); int y = (0);
+                int x = 0; int y = 0;
                 e.Graphics.DrawImage(img, x, y, width, height);
             }
         }
